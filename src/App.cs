@@ -476,7 +476,7 @@ namespace java_launcher_wpf
 
             if (resultDownloadFile == null)
             {
-                throw new Classes.DownloadException(taskName);
+                throw new DownloadException(taskName);
             }
             // The caller owns the returned temp file.
             return new FileInfo(resultDownloadFile);

@@ -16,6 +16,7 @@ namespace java_launcher_wpf
         [STAThread]
         public static void Main(string[] args)
         {
+            ConfigureLogging();
             Options = new AppOptions();
 
             DebugInfo("hi!");
