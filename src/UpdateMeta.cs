@@ -40,7 +40,7 @@ namespace java_launcher_wpf
             if (signed)
             {
                 compressed = body.Skip(SignatureLength).ToArray();
-                if (body.Length <= SignatureLength || !Crypto.Verify(compressed, body.Take(SignatureLength).ToArray()))
+                if (!Crypto.Verify(compressed, body.Take(SignatureLength).ToArray()))
                     throw new CryptographicException("update info signature does not match: " + url);
             }
 
