@@ -122,6 +122,7 @@ namespace java_launcher_wpf
         /// </summary>
         public static void Extract(FileInfo zip, DirectoryInfo target, Action<string> onEntry)
         {
+            Directory.CreateDirectory(target.FullName);
             using (var zipFile = new ZipFile(zip.FullName))
             {
                 foreach (ZipEntry entry in zipFile)
@@ -141,7 +142,6 @@ namespace java_launcher_wpf
                     }
                 }
             }
-            Directory.CreateDirectory(target.FullName);
         }
     }
 }

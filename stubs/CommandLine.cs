@@ -47,7 +47,7 @@ namespace CommandLine
             var type = options.GetType();
             var help = type.GetMethods().FirstOrDefault(m => m.IsDefined(typeof(HelpOptionAttribute)));
             var state = new ParserState();
-            type.GetProperties().FirstOrDefault(p => p.IsDefined(typeof(ParserStateAttribute)))?.SetValue(options, state);
+            StateProperty(options)?.SetValue(options, state);
 
             var tokens = args.Select(arg => arg.Trim()).Where(arg => arg.Length > 0).ToList();
             for (var i = 0; i < tokens.Count; i++)
@@ -77,6 +77,11 @@ namespace CommandLine
             return false;
         }
 
+        internal static PropertyInfo StateProperty(object options)
+        {
+            return options.GetType().GetProperties().FirstOrDefault(p => p.IsDefined(typeof(ParserStateAttribute)));
+        }
+
         internal static IEnumerable<KeyValuePair<OptionAttribute, PropertyInfo>> OptionProperties(object options)
         {
             return options.GetType().GetProperties()
@@ -104,8 +109,7 @@ namespace CommandLine.Text
 
         public static void DefaultParsingErrorsHandler(object options, HelpText current)
         {
-            var state = options.GetType().GetProperties()
-                .FirstOrDefault(p => p.IsDefined(typeof(ParserStateAttribute)))?.GetValue(options) as IParserState;
+            var state = Parser.StateProperty(options)?.GetValue(options) as IParserState;
             if (state == null || state.Errors.Count == 0)
                 return;
             current.text.AppendLine("Errors:");
