@@ -76,17 +76,23 @@ namespace java_launcher_wpf
         public static bool IsDirectoryEmpty(DirectoryInfo dir) => !DirExists(dir) || !dir.EnumerateFileSystemInfos().Any();
 
         /// <summary>
-        /// Keeps e's stack trace across a later "throw e": the serialization round trip that remoting uses
-        /// moves the current trace into the part the next throw leaves in place.
+        /// Returns e, for any exception type, and never throws. Keeps e's stack trace across a later "throw e":
+        /// the serialization round trip that remoting uses moves the current trace into the part the next throw
+        /// leaves in place. Where the round trip fails (a type with no deserializing constructor), e comes back
+        /// unchanged and a later "throw e" starts its trace anew.
         /// </summary>
         public static Exception PreserveStackTrace(Exception e)
         {
-            var context = new StreamingContext(StreamingContextStates.CrossAppDomain);
-            var info = new SerializationInfo(e.GetType(), new FormatterConverter());
-            e.GetObjectData(info, context);
-            var manager = new ObjectManager(null, context);
-            manager.RegisterObject(e, 1, info);
-            manager.DoFixups();
+            try
+            {
+                var context = new StreamingContext(StreamingContextStates.CrossAppDomain);
+                var info = new SerializationInfo(e.GetType(), new FormatterConverter());
+                e.GetObjectData(info, context);
+                var manager = new ObjectManager(null, context);
+                manager.RegisterObject(e, 1, info);
+                manager.DoFixups();
+            }
+            catch (Exception) { }
             return e;
         }
     }

@@ -135,6 +135,17 @@ namespace tests
         }
 
         [Fact]
+        public void InstallCancelledFromProgressThrowsCancelledException()
+        {
+            var manager = Manager(Zipped(Remote("win64")));
+            var task = manager.GetInstallTask("win64");
+            task.Progress += (sender, e) => task.Cancel();
+
+            Assert.Throws<CancelledException>(() => task.Run());
+            Assert.False(manager.GetByName("win64").IsInstalled());
+        }
+
+        [Fact]
         public void FullValidationReportsChangedAndMissingFiles()
         {
             var manager = Installed();
