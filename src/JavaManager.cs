@@ -645,6 +645,7 @@ namespace java_launcher_wpf
             prcs.WaitForExit();
 
             int exitCode = prcs.ExitCode;
+            prcs.Dispose();
 
             LOGGER.Debug($"Exit code: {exitCode}");
 
@@ -814,12 +815,9 @@ namespace java_launcher_wpf
             DirectoryInfo jreDir = GetJreDir();
             if (Util.DirExists(jreDir))
             {
-                jreDir.Delete();
+                jreDir.Delete(true);
             }
-            else
-            {
-                jreDir.Create();
-            }
+            jreDir.Create();
 
             return jreDir;
         }
