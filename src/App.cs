@@ -200,9 +200,14 @@ namespace java_launcher_wpf
             LOGGER.Info(updateMeta == null ? "No update info is available" : "Update info was fetched successfully");
             // True means control passed to a restarted exe, or the user saved a new copy. JRE and
             // bootstrap setup are skipped, and notifyDone is not reached, so State keeps its last
-            // working progress.
+            // working progress. Bootstrap is not launched then, so the fetched meta file would
+            // never be handed over and is removed now.
             if (this.ApplyUpdateIfAvailable(updateMeta))
             {
+                if(this.UpdateMetaFile != null && File.Exists(this.UpdateMetaFile))
+                {
+                    File.Delete(this.UpdateMetaFile);
+                }
                 return;
             }
 
@@ -275,13 +280,6 @@ namespace java_launcher_wpf
             {
                 LOGGER.Info("No update available");
                 return false;
-            }
-
-            // The update path always returns before Bootstrap is launched, so the fetched meta
-            // file would never be handed over and is removed now.
-            if(this.UpdateMetaFile != null && File.Exists(this.UpdateMetaFile))
-            {
-                File.Delete(this.UpdateMetaFile);
             }
 
             notifyProgress("Updating", -1);
@@ -359,6 +357,7 @@ namespace java_launcher_wpf
                 if(choice == null)
                 {
                     // User closed the dialog
+                    newExe.Delete();
                     return false;
                 }
                 try
@@ -372,6 +371,7 @@ namespace java_launcher_wpf
                     LOGGER.Error("Couldn't write into user-selected file: " + choice, ex);
                     this.UserInterface.ShowError("ErrorWritingExe");
                 }
+                newExe.Delete();
 
                 return true;
             }
@@ -605,6 +605,8 @@ namespace java_launcher_wpf
                 return result.LocalJavaMeta;
             } catch (Exception ex)
             {
+                // A cancel made during the install ends as an interruption, not as an error.
+                CheckStopped();
                 // WebException separates download failures (CannotDownloadJre) from every other
                 // install failure (CannotInstallJre).
                 if(ex is WebException)

@@ -10,7 +10,7 @@ namespace java_launcher_wpf
 {
     public partial class AppStarter
     {
-        public static readonly Mutex InstanceMutex = new Mutex(true, "tlpb");
+        public static readonly Mutex InstanceMutex = new Mutex(false, "tlpb");
         public static AppOptions Options { get; private set; }
 
         [STAThread]
@@ -24,7 +24,7 @@ namespace java_launcher_wpf
             if (File.Exists("tl.pbargs"))
             {
                 DebugInfo("parsing tl.pbargs");
-                Parser.Default.ParseArguments(File.ReadAllText("tl.pbargs").Split(' '), Options);
+                Parser.Default.ParseArguments(File.ReadAllText("tl.pbargs").Split((char[])null, StringSplitOptions.RemoveEmptyEntries), Options);
             }
 
             DebugInfo("parsing arguments");
