@@ -124,11 +124,10 @@ namespace java_launcher_wpf
     public static class UnZipper
     {
         /// <summary>
-        /// Calls onEntry with each entry's name before writing it; the target folder is created as needed.
+        /// Calls onEntry with each entry's name before writing it; folders inside the target are created as needed.
         /// </summary>
         public static void Extract(FileInfo zip, DirectoryInfo target, Action<string> onEntry)
         {
-            Directory.CreateDirectory(target.FullName);
             using (var zipFile = new ZipFile(zip.FullName))
             {
                 foreach (ZipEntry entry in zipFile)
