@@ -231,11 +231,9 @@ namespace java_launcher_wpf
 
         private UpdateMeta FetchUpdate()
         {
-            var updatesList = UPDATE_LIST;
-
             // Mirrors are tried in list order and the first that fetches wins. A failure at one
             // mirror never stops the loop, and null means every mirror failed.
-            foreach(var url in updatesList)
+            foreach(var url in UPDATE_LIST)
             {
                 CheckStopped();
                 // Each mirror gets its own temp file. On failure the file is deleted. On success
@@ -431,8 +429,7 @@ namespace java_launcher_wpf
 
             // Download URLs are tried in random order on each call, stopping at the first
             // completed download. An empty list, or all URLs failing, ends in DownloadException.
-            var _downloadList = Util.RandomizeArray(uriList);
-            foreach(var url in _downloadList)
+            foreach(var url in Util.RandomizeArray(uriList))
             {
                 CheckStopped();
 
@@ -464,7 +461,7 @@ namespace java_launcher_wpf
                         SharpRaven.Data.ErrorLevel.Error
                     );
                 } finally {
-                    // Cleared on every attempt, so CancellAll never cancels a downloader that has
+                    // Cleared on every attempt, so CancelAll never cancels a downloader that has
                     // already finished.
                     CurrentFileDownloader = null;
                     if(!downloaded)
@@ -681,7 +678,7 @@ namespace java_launcher_wpf
         {
             notifyProgress("LaunchingBootstrap", -1);
 
-            var sv = "-Dtlauncher.bootstrap.";
+            var propertyPrefix = "-Dtlauncher.bootstrap.";
             // JRE executable path: <JreManagerDir>\<jre.name>\<jre.executable>.
             var ps = new ProcessStarter(
                 this.JreManagerDir.FullName + Path.DirectorySeparatorChar + jre.name + Path.DirectorySeparatorChar + jre.executable);
@@ -691,12 +688,12 @@ namespace java_launcher_wpf
             // class, so Bootstrap receives it as program arguments.
             ps.AddArgument("-Xmx128m");
             ps.AddJvmArgument("-Dfile.encoding", "UTF-8");
-            ps.AddJvmArgument(sv + "headlessMode", "true");
-            ps.AddJvmArgument(sv + "ignoreSelfUpdate", "true");
+            ps.AddJvmArgument(propertyPrefix + "headlessMode", "true");
+            ps.AddJvmArgument(propertyPrefix + "ignoreSelfUpdate", "true");
 
             if (this.UpdateMetaFile != null)
             {
-                ps.AddJvmArgument(sv + "updateMetaFile", this.UpdateMetaFile);
+                ps.AddJvmArgument(propertyPrefix + "updateMetaFile", this.UpdateMetaFile);
             }
 
             string bootArgsFile = this.GetBootArgsFile();
@@ -899,10 +896,10 @@ namespace java_launcher_wpf
             // The flag is set before cancelling, so the worker's next CheckStopped throws
             // AppInterruptedException.
             this.Cancelled = true;
-            this.CancellAll();
+            this.CancelAll();
         }
 
-        private void CancellAll()
+        private void CancelAll()
         {
             if (this.BootstrapJavaProcess != null && !this.BootstrapJavaProcess.HasExited)
             {
