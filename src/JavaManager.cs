@@ -170,8 +170,8 @@ namespace java_launcher_wpf
                 string filename = subdir.Name;
                 LOGGER.Debug($"Directory: {filename}");
 
-                FileInfo metatFile = new FileInfo(subdir.FullName + Path.DirectorySeparatorChar + "meta.json");
-                if (!Util.FileExists(metatFile))
+                FileInfo metaFile = new FileInfo(subdir.FullName + Path.DirectorySeparatorChar + "meta.json");
+                if (!Util.FileExists(metaFile))
                 {
                     LOGGER.Debug($"{filename} skipped: meta.json not found");
 
@@ -179,13 +179,13 @@ namespace java_launcher_wpf
                     continue;
                 }
 
-                LOGGER.Debug($"Reading: {metatFile.FullName}");
+                LOGGER.Debug($"Reading: {metaFile.FullName}");
                 LocalJavaMeta localMeta;
 
                 try
                 {
                     // A malformed meta.json skips only this folder; it does not end the refresh.
-                    localMeta = LocalJavaMeta.Load(metatFile);
+                    localMeta = LocalJavaMeta.Load(metaFile);
                 }
                 catch (Exception e)
                 {
@@ -342,7 +342,6 @@ namespace java_launcher_wpf
         private readonly bool QueryManager;
         private readonly string Name;
 
-        private bool Cancelled;
         private string FoundVersion;
         private bool WaitOnProblems = true;
         
@@ -626,26 +625,26 @@ namespace java_launcher_wpf
             ProcessStarter starter = new ProcessStarter(ExecutableFullPath);
             starter.AddArgument("-version");
 
-            ProcessStartInfo process = starter.Build();
-            process.UseShellExecute = false;
+            ProcessStartInfo startInfo = starter.Build();
+            startInfo.UseShellExecute = false;
             // Both streams are redirected and read asynchronously. java -version writes to stderr,
             // and reading both keeps either pipe from filling and blocking the process.
-            process.RedirectStandardOutput = true;
-            process.RedirectStandardError = true;
+            startInfo.RedirectStandardOutput = true;
+            startInfo.RedirectStandardError = true;
 
-            Process prcs = new Process();
-            prcs.StartInfo = process;
-            prcs.OutputDataReceived += OutputHandler;
-            prcs.ErrorDataReceived += OutputHandler;
+            Process process = new Process();
+            process.StartInfo = startInfo;
+            process.OutputDataReceived += OutputHandler;
+            process.ErrorDataReceived += OutputHandler;
 
-            prcs.Start();
-            prcs.BeginOutputReadLine();
-            prcs.BeginErrorReadLine();
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             // The exit code is only logged and never checked.
-            prcs.WaitForExit();
+            process.WaitForExit();
 
-            int exitCode = prcs.ExitCode;
-            prcs.Dispose();
+            int exitCode = process.ExitCode;
+            process.Dispose();
 
             LOGGER.Debug($"Exit code: {exitCode}");
 
@@ -940,7 +939,6 @@ namespace java_launcher_wpf
             LOGGER.Debug("Downloading: " + url);
 
             Downloader = new FileDownloader(url.AbsoluteUri, checksum, tempFile);
-            string fileName = Path.GetFileName(url.AbsolutePath);
 
             Downloader.ProgressChanged += 
                 (sender, e) => UpdateProgress(0, 100, e.ProgressPercentage, Name);
